@@ -163,7 +163,7 @@ public static class ScreenCapture
         var dst = new Bitmap(nw, nh, System.Drawing.Imaging.PixelFormat.Format24bppRgb);
         using (var g = Graphics.FromImage(dst))
         {
-            g.InterpolationMode = InterpolationMode.HighQualityBicubic;
+            g.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;
             g.DrawImage(src, 0, 0, nw, nh);
         }
         return dst;

@@ -80,6 +80,7 @@ public sealed class ScannerTests
     public async Task WatchRuntimeReportsChangedFilesOnly()
     {
         var changed = Write("f.txt", "before");
+        Write("same.txt", "same");
         var watch = Task.Run(() => scanner.WatchRuntime(root, 1));
         await Task.Delay(400);
         File.WriteAllText(changed, "after");

@@ -55,7 +55,9 @@ public sealed class Scanner
         {
             var rel = Rel(abs);
             var low = rel.ToLowerInvariant();
-            var data = File.ReadAllBytes(abs);
+            // A file the game holds open for writing cannot be read and is skipped.
+            byte[] data;
+            try { data = File.ReadAllBytes(abs); } catch { continue; }
             var hash = Sha256Hex(data);
             var mtime = File.GetLastWriteTimeUtc(abs).ToString("yyyy-MM-dd HH:mm:ss");
             var m = new Measurement
@@ -101,19 +103,23 @@ public sealed class Scanner
                 rel = rel.Substring(label.Length + 1);
             var filePath = modDir + "/" + rel;
             var bytes = Array.Empty<byte>();
-            // A negative offset or length, a path that resolves outside modDir, or a missing file
-            // all hash as empty data rather than throwing.
+            // A negative offset or length, a path that resolves outside modDir, or a missing or
+            // unreadable file all hash as empty data rather than throwing.
             if (c.Offset >= 0 && c.Length >= 0 && IsWithinDir(modDir, filePath) && File.Exists(filePath))
             {
-                using var fs = new FileStream(filePath, FileMode.Open, FileAccess.Read);
-                // An offset past the end gives zero bytes. For example, a 100-byte file with
-                // offset 90 and length 50 returns 10 bytes.
-                long avail = Math.Max(0L, fs.Length - c.Offset);
-                int want = (int)Math.Min((long)c.Length, avail);
-                fs.Seek(c.Offset, SeekOrigin.Begin);
-                bytes = new byte[want];
-                int n = fs.Read(bytes, 0, want);
-                if (n != want) Array.Resize(ref bytes, n);
+                try
+                {
+                    using var fs = new FileStream(filePath, FileMode.Open, FileAccess.Read);
+                    // An offset past the end gives zero bytes. For example, a 100-byte file with
+                    // offset 90 and length 50 returns 10 bytes.
+                    long avail = Math.Max(0L, fs.Length - c.Offset);
+                    int want = (int)Math.Min((long)c.Length, avail);
+                    fs.Seek(c.Offset, SeekOrigin.Begin);
+                    bytes = new byte[want];
+                    int n = fs.Read(bytes, 0, want);
+                    if (n != want) Array.Resize(ref bytes, n);
+                }
+                catch { bytes = Array.Empty<byte>(); }
             }
             // The original challenge path is echoed back, not the label-stripped one, because the
             // digest is keyed on it.
@@ -145,7 +151,8 @@ public sealed class Scanner
 
     /// <summary>
     /// This blocks the calling thread for at least one second. Only files present in both snapshots
-    /// with differing hashes are reported; added or deleted files produce no event.
+    /// with differing hashes are reported; added or deleted files produce no event. A file that
+    /// cannot be read, such as one the game holds open for writing, is left out of a snapshot.
     /// </summary>
     public List<RuntimeEvent> WatchRuntime(string gameDir, int seconds)
     {
@@ -180,7 +187,9 @@ public sealed class Scanner
         {
             var rel = RelPath(gameDir, abs);
             if (IsServerDownload(rel)) continue;
-            var data = File.ReadAllBytes(abs);
+            // A file the game holds open for writing cannot be read and is skipped.
+            byte[] data;
+            try { data = File.ReadAllBytes(abs); } catch { continue; }
             var sha = Sha256Hex(data);
             var size = (long)data.Length;
             if (rel.ToLowerInvariant().EndsWith(".vpk"))
@@ -274,7 +283,8 @@ public sealed class Scanner
         {
             var rel = RelPath(gameDir, abs);
             if (IsServerDownload(rel)) continue;
-            dict[rel] = Sha256Hex(File.ReadAllBytes(abs));
+            try { dict[rel] = Sha256Hex(File.ReadAllBytes(abs)); }
+            catch { /* unreadable now, so left out of this snapshot */ }
         }
         return dict;
     }

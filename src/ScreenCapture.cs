@@ -42,10 +42,11 @@ public static class ScreenCapture
             if (gw < 16 || gh < 16) return false;
             using var full = CapturePrimaryDesktop();
             if (full == null) return false;
-            // The window rect is clamped to the captured output. For example, a window at (-8,-8)
-            // sized 1936x1096 on a 1920x1080 desktop becomes (0,0) 1920x1080.
+            // The window rect is clamped to the captured output, on every side. For example, a
+            // window at (-8,-8) sized 1936x1096 on a 1920x1080 desktop becomes (0,0) 1920x1080, and
+            // one at (-100,0) sized 800x600 becomes (0,0) 700x600.
             int x = Math.Max(0, gx), y = Math.Max(0, gy);
-            int w = Math.Min(gw, full.Width - x), h = Math.Min(gh, full.Height - y);
+            int w = Math.Min(gx + gw - x, full.Width - x), h = Math.Min(gy + gh - y, full.Height - y);
             if (w < 16 || h < 16) return false;
             using var cropped = full.Clone(new Rectangle(x, y, w, h), full.PixelFormat);
             using var scaled = Downscale(cropped, MaxWidth);

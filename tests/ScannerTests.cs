@@ -16,6 +16,9 @@ public sealed class ScannerTests
         return path;
     }
 
+    /// <summary>A file the running game holds open for writing, which no one else may read.</summary>
+    FileStream Held(string rel) => new(Write(rel, "held"), FileMode.Open, FileAccess.ReadWrite, FileShare.None);
+
     static string Sha256Hex(string text) =>
         Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(text))).ToLowerInvariant();
 
@@ -31,6 +34,7 @@ public sealed class ScannerTests
         Write("hl2mp/custom/pack/a.vmt", "\"Generic\" { $basetexture \"x\" // $ignored\n $Alpha 1 $alpha 0 }");
         Write("hl2mp/download/cfg/pushed.cfg", "x");
         Write("hl2mp/readme.txt", "x");
+        using var held = Held("hl2mp/cfg/config.cfg");
 
         var all = scanner.Scan(mod, 0);
         Assert.Equal(new[] { "hl2mp/gameinfo.txt", "hl2mp/cfg/autoexec.cfg", "hl2mp/cfg/big.cfg", "hl2mp/custom/pack/a.vmt" },
@@ -58,6 +62,7 @@ public sealed class ScannerTests
         var mod = Path.Combine(root, "mod");
         Write("mod/cfg/a.cfg", "0123456789");
         Write("outside.txt", "secret");
+        using var held = Held("mod/cfg/held.cfg");
         var challenges = new[]
         {
             new Challenge { Path = "HL2MP/cfg/a.cfg", Offset = 2, Length = 5 },
@@ -65,6 +70,7 @@ public sealed class ScannerTests
             new Challenge { Path = "hl2mp/cfg/a.cfg", Offset = -1, Length = 5 },
             new Challenge { Path = "hl2mp/cfg/missing.cfg", Offset = 0, Length = 5 },
             new Challenge { Path = "hl2mp/../outside.txt", Offset = 0, Length = 6 },
+            new Challenge { Path = "hl2mp/cfg/held.cfg", Offset = 0, Length = 4 },
         };
 
         var res = scanner.AnswerChallenges(mod, "salt", challenges);
@@ -81,6 +87,7 @@ public sealed class ScannerTests
     {
         var changed = Write("f.txt", "before");
         Write("same.txt", "same");
+        using var held = Held("console.log");
         var watch = Task.Run(() => scanner.WatchRuntime(root, 1));
         await Task.Delay(400);
         File.WriteAllText(changed, "after");
@@ -101,6 +108,7 @@ public sealed class ScannerTests
         Write("hl2mp/pak01_dir.vpk", "p");
         Write("hl2mp/download/scripts/pushed.txt", "d");
         Write("other/x.txt", "x");
+        using var held = Held("hl2mp/console.log");
 
         var m = scanner.Manifest(root, "hl2mp/");
 

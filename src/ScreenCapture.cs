@@ -144,8 +144,8 @@ public static class ScreenCapture
         catch { return null; }
         finally
         {
-            // The finally releases any frame still held; calling it when no frame is held is
-            // expected to throw and is ignored.
+            // The finally releases any frame still held; when no frame is held, ReleaseFrame
+            // returns an error result, which is ignored.
             try { dup?.ReleaseFrame(); } catch { /* may not hold a frame */ }
             dup?.Dispose();
             ctx?.Dispose();

@@ -16,8 +16,8 @@ public sealed class Scanner
         string Rel(string a) => label.Length == 0 ? RelPath(modDir, a) : label + "/" + RelPath(modDir, a);
         modDir = NormalizeDir(modDir);
         label = label.Trim('/');
-        var out_ = new List<Measurement>();
-        if (!Directory.Exists(modDir)) return out_;
+        var measurements = new List<Measurement>();
+        if (!Directory.Exists(modDir)) return measurements;
         if (maxFiles <= 0) maxFiles = DefaultMaxFiles;
 
         string? gameinfo = null;
@@ -80,9 +80,9 @@ public sealed class Scanner
                     : Encoding.UTF8.GetString(data, 0, 64 * 1024);
                 m.ContentTruncated = data.Length > 64 * 1024;
             }
-            out_.Add(m);
+            measurements.Add(m);
         }
-        return out_;
+        return measurements;
     }
 
     /// <summary>

@@ -113,7 +113,7 @@ public sealed class Scanner
                     // An offset past the end gives zero bytes. For example, a 100-byte file with
                     // offset 90 and length 50 returns 10 bytes.
                     long avail = Math.Max(0L, fs.Length - c.Offset);
-                    int want = (int)Math.Min((long)c.Length, avail);
+                    int want = (int)Math.Min(c.Length, avail);
                     fs.Seek(c.Offset, SeekOrigin.Begin);
                     bytes = new byte[want];
                     int n = fs.Read(bytes, 0, want);
@@ -191,7 +191,7 @@ public sealed class Scanner
             byte[] data;
             try { data = File.ReadAllBytes(abs); } catch { continue; }
             var sha = Sha256Hex(data);
-            var size = (long)data.Length;
+            var size = data.Length;
             if (rel.ToLowerInvariant().EndsWith(".vpk"))
                 m.Vpks.Add(new ManifestVpk { RelPath = rel, Sha256 = sha, Size = size, EntryCount = 0 });
             else
@@ -232,8 +232,7 @@ public sealed class Scanner
     {
         // Backslashes become slashes and trailing slashes are removed, so RelPath's +1 skips
         // exactly one separator.
-        dir = dir.Replace('\\', '/').TrimEnd('/');
-        return dir;
+        return dir.Replace('\\', '/').TrimEnd('/');
     }
 
     static bool IsWithinDir(string baseDir, string path)
@@ -253,8 +252,7 @@ public sealed class Scanner
     /// </summary>
     static string RelPath(string baseDir, string abs)
     {
-        var a = abs.Replace('\\', '/');
-        return a.Substring(baseDir.Length + 1);
+        return abs.Replace('\\', '/').Substring(baseDir.Length + 1);
     }
 
     static bool IsServerDownload(string rel) =>

@@ -62,8 +62,7 @@ public static class ScreenCapture
         x = y = w = h = 0;
         foreach (var name in GameProcessNames)
         {
-            var procs = Process.GetProcessesByName(name);
-            foreach (var p in procs)
+            foreach (var p in Process.GetProcessesByName(name))
             {
                 var hWnd = p.MainWindowHandle;
                 if (hWnd == IntPtr.Zero || !IsWindowVisible(hWnd)) continue;
